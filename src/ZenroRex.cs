@@ -19,6 +19,8 @@ using log4net.Core;
 using System.Reflection;
 using System.Runtime.Remoting;
 
+[assembly: XmlConfigurator]
+
 namespace fenritia.proxy.ZenroRex
 {
 	internal class ZenroRex : System.ServiceProcess.ServiceBase
