@@ -64,14 +64,14 @@ namespace fenritia.proxy.ZenroRex.Tests
 			typeof(ServiceBase).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args);
 		}
 
+		// a whole request answered: a bare connect and close can make the listener restart, resetting the next client
 		public bool listening()
 		{
 			try
 			{
-				new TcpClient("127.0.0.1", port).Close();
-				return true;
+				return send("secret&1.0").Length > 0;
 			}
-			catch (SocketException)
+			catch (Exception)
 			{
 				return false;
 			}
