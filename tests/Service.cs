@@ -41,6 +41,7 @@ namespace fenritia.proxy.ZenroRex.Tests
 			baseDir = root + name + "/";
 			Directory.CreateDirectory(baseDir + "bin");
 			Directory.CreateDirectory(baseDir + "conf");
+			Directory.CreateDirectory(folder);
 			TcpListener free = new TcpListener(IPAddress.Loopback, 0);
 			free.Start();
 			port = ((IPEndPoint)free.LocalEndpoint).Port;
