@@ -99,9 +99,7 @@ namespace fenritia.proxy.ZenroRex
 		/// </summary>
 		public string executeRemoteScriptReturnOutput()
 		{
-			connectHost();
-			copyToHost(commands[6], true);
-			return runReturnOutput("\"" + folder + commands[6] + "\" " + commands[7]);
+			return runReturnOutput(copyScript());
 		}
 
 		/// <summary>
@@ -215,9 +213,7 @@ namespace fenritia.proxy.ZenroRex
 		/// </summary>
 		public string executeRemoteScript()
 		{
-			connectHost();
-			copyToHost(commands[6], true);
-			return runAndWait("\"" + folder + commands[6] + "\" " + commands[7]);
+			return runAndWait(copyScript());
 		}
 
 		/// <summary>
@@ -225,9 +221,7 @@ namespace fenritia.proxy.ZenroRex
 		/// </summary>
 		public string executeRemoteScriptAsync()
 		{
-			connectHost();
-			copyToHost(commands[6], true);
-			return createProcess("\"" + folder + commands[6] + "\" " + commands[7], null).ToString();
+			return createProcess(copyScript(), null).ToString();
 		}
 
 		/// <summary>
@@ -255,6 +249,14 @@ namespace fenritia.proxy.ZenroRex
 		private ManagementObjectCollection query(string wql)
 		{
 			return new ManagementObjectSearcher(scope, new ObjectQuery(wql)).Get();
+		}
+
+		// The script of bin named in the request, copied as copyToHost verifies: its command line with the arguments.
+		private string copyScript()
+		{
+			connectHost();
+			copyToHost(commands[6], true);
+			return "\"" + folder + commands[6] + "\" " + commands[7];
 		}
 
 		// Copies a file of bin into the folder; with verify only when the host's copy is missing or older.
