@@ -11,7 +11,7 @@ namespace fenritia.proxy.ZenroRex
 {
   class FilePropertiesCache
   {
-    private Hashtable distFileHash = new Hashtable();
+    private Hashtable distFileHash = Hashtable.Synchronized(new Hashtable());
     private double checkIntervalDays = 1.0;
 
     public FilePropertiesCache(double checkIntervalDays)
@@ -21,9 +21,9 @@ namespace fenritia.proxy.ZenroRex
 
     public FileProperties GetFileInfo(string hostName, string filePath, string fileName, ILog log, FileUtil fileUtil)
     {
-      // Key is host plus file name only, so the same name in two folders on one host shares an
-      // entry. A null or expired entry falls through to a refresh.
-      FileProperties fileProp = (FileProperties)distFileHash[hostName + ":" + fileName];
+      // Key is host plus the file's folder and name. A null or expired entry falls through to a
+      // refresh.
+      FileProperties fileProp = (FileProperties)distFileHash[hostName + ":" + filePath + fileName];
       if (fileProp != null)
       {
         DateTime lastCheck = fileProp.getTimeLastCheckedUtc();
@@ -42,15 +42,15 @@ namespace fenritia.proxy.ZenroRex
       if (hostName.Equals("localhost") && File.Exists(filePath + fileName))
       {
         FileInfo fileInfo = new FileInfo(filePath + fileName);
-        distFileHash[hostName + ":" + fileName] = new FileProperties(fileName, fileInfo.CreationTimeUtc, fileInfo.LastWriteTimeUtc);       
+        distFileHash[hostName + ":" + filePath + fileName] = new FileProperties(fileName, fileInfo.CreationTimeUtc, fileInfo.LastWriteTimeUtc);       
       }
       else
       {
-        distFileHash[hostName + ":" + fileName] = fileUtil.getBasicFileProperties(filePath + fileName);
+        distFileHash[hostName + ":" + filePath + fileName] = fileUtil.getBasicFileProperties(filePath + fileName);
       }
 
       // Re-reads the stored value, which may be null if the helper returned null.
-      fileProp = (FileProperties)distFileHash[hostName + ":" + fileName];
+      fileProp = (FileProperties)distFileHash[hostName + ":" + filePath + fileName];
 
       return fileProp;
     }

@@ -39,6 +39,11 @@ namespace fenritia.proxy.ZenroRex.Tests
 				expected += name + "|" + File.GetCreationTimeUtc(service.folder + name).ToString("yyyy-MM-dd HH:mm:ss") + "|2015-06-07 08:09:10" + Environment.NewLine;
 			}
 			Assert.Equal(expected + "prop3.txt|NOT FOUND" + Environment.NewLine, service.request(12, "prop1.txt,prop2.txt,prop3.txt"));
+			string other = Service.root + "other12/";
+			Directory.CreateDirectory(other);
+			File.WriteAllText(other + "prop1.txt", "other");
+			File.SetLastWriteTimeUtc(other + "prop1.txt", new DateTime(2016, 1, 2, 3, 4, 5));
+			Assert.EndsWith("|2016-01-02 03:04:05" + Environment.NewLine, service.send(service.fields(12, "localhost", other, "", "prop1.txt")));
 		}
 
 		[Fact]

@@ -24,7 +24,7 @@ namespace fenritia.proxy.ZenroRex.Tests
 		private static int requestId = 0;
 
 		public readonly string baseDir;
-		public readonly string folder = root + "work/"; // one folder on localhost: the file cache's key is host and name only
+		public readonly string folder = root + "work/"; // the jobs' folder on localhost
 		public readonly int port;
 		private ServiceBase service;
 
