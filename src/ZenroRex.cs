@@ -601,9 +601,9 @@ namespace fenritia.proxy.ZenroRex
         /// </summary>
         /// <param name="str"></param>
         /// <returns></returns>
-        private string encryptParams(string str) {
+        internal static string encryptParams(string str) {
             if(str == null) return str;
-            if(!str.Contains("convertto-securestring")) return str;
+            if(str.IndexOf("convertto-securestring", StringComparison.OrdinalIgnoreCase) < 0) return str;
             return "Exchange Powershell Command";
         }//End encryptParams(string)
 

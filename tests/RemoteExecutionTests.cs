@@ -45,6 +45,9 @@ namespace fenritia.proxy.ZenroRex.Tests
 			Assert.StartsWith("out\n", answer);
 			Assert.Contains("no-such-command: not found", answer);
 			Assert.Empty(Directory.GetFiles(service.folder, "zenrorex_*.out"));
+			string secret = "hidden" + DateTime.Now.Ticks;
+			Assert.Equal("ConvertTo-SecureString " + secret + "\n", service.request(4, "echo ConvertTo-SecureString " + secret));
+			Assert.DoesNotContain(secret, Service.readLog());
 		}
 
 		[Fact]

@@ -106,6 +106,14 @@ namespace fenritia.proxy.ZenroRex.Tests
 			}
 		}
 
+		public static string readLog()
+		{
+			using (StreamReader reader = new StreamReader(new FileStream(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../logs/zenrorex.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+			{
+				return reader.ReadToEnd();
+			}
+		}
+
 		// an executable file in the service's bin folder
 		public void putBin(string name, string text)
 		{

@@ -15,20 +15,12 @@ namespace fenritia.proxy.ZenroRex.Tests
 			this.service = service;
 		}
 
-		private static string readLog()
-		{
-			using (StreamReader reader = new StreamReader(new FileStream(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../logs/zenrorex.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-			{
-				return reader.ReadToEnd();
-			}
-		}
-
 		[Fact]
 		public void startTakesPortAndPassFromConfigurationAndAnswersVersion()
 		{
 			Assert.Equal("ZenroRex 10.1.00 09142016-121500", service.send("secret&1.7"));
 			Assert.Equal(File.ReadAllText(service.baseDir + "conf/zenrorex.properties"), File.ReadAllText(service.baseDir + "conf/zenrorex.properties.backup.zenrorex"));
-			string log = readLog();
+			string log = Service.readLog();
 			Assert.Contains("BAD Command for startup config: 9=skipped", log);
 			Assert.Contains("Current Configuration:", log);
 			Assert.Contains("Port: " + service.port + ";", log);
