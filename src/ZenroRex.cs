@@ -40,7 +40,7 @@ namespace fenritia.proxy.ZenroRex
 		private int command_timeout = 300;//Default time in seconds to wait for a command to process on the remote host
 		private bool is_command_timeout_set = false;//used to track if the value for command_timeout is passed as a value in the request
 		private string startupcfg = "zenrorex.properties";//startup configuration file found in \FENRITIA\conf\
-		private string pass = "None";//authentication password, none by default. 
+		private string pass = null;//authentication password, set by pass in zenrorex.properties; with none set every request is refused. 
 		private bool active_check = true;//used by the main listner to stile its execution. false breaks the execution.
 		private bool active_ip_accept_list = false;//detmines if the ip_accept_list.properties file is to be read for allowing incoming active checks.
 		private int tcpbuffersize = 4096;//initial size of the tcp/ip receive buffer.

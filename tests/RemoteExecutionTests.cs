@@ -111,7 +111,7 @@ namespace fenritia.proxy.ZenroRex.Tests
 		public void processOutlivingTheTimeoutIsAnErrorAndConfiguredTimeoutWins()
 		{
 			Assert.StartsWith("ERROR: Could not executeRemoteCommand().Process ", service.send(service.fields(3, "localhost", service.folder, "1", "sleep 3")));
-			using (Service configured = new Service("timeout", "command_timeout=1\n"))
+			using (Service configured = new Service("timeout", "pass=secret\ncommand_timeout=1\n"))
 			{
 				Stopwatch watch = Stopwatch.StartNew();
 				Assert.StartsWith("ERROR: Could not executeRemoteCommandReturnOutput().Process ", configured.send(configured.fields(4, "localhost", service.folder, "60", "sleep 5")));

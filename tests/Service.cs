@@ -34,7 +34,7 @@ namespace fenritia.proxy.ZenroRex.Tests
 			Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", root + "registry");
 		}
 
-		public Service() : this("main", "") { }
+		public Service() : this("main", "pass=secret\n") { }
 
 		internal Service(string name, string properties)
 		{
@@ -46,7 +46,7 @@ namespace fenritia.proxy.ZenroRex.Tests
 			free.Start();
 			port = ((IPEndPoint)free.LocalEndpoint).Port;
 			free.Stop();
-			File.WriteAllText(baseDir + "conf/zenrorex.properties", "# test\n9=skipped\nport=" + port + "\npass=secret\n" + properties);
+			File.WriteAllText(baseDir + "conf/zenrorex.properties", "# test\n9=skipped\nport=" + port + "\n" + properties);
 			RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\ZenroRex");
 			key.SetValue("ImagePath", "\"" + root + name + "\\bin\\ZenroRex.exe\"");
 			key.Close();
@@ -65,12 +65,14 @@ namespace fenritia.proxy.ZenroRex.Tests
 			typeof(ServiceBase).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(service, args);
 		}
 
-		// a whole request answered: a bare connect and close can make the listener restart, resetting the next client
+		// a whole request sent and its connection closed by the service: a bare connect and close can make the listener
+		// restart, resetting the next client
 		public bool listening()
 		{
 			try
 			{
-				return send("secret&1.0").Length > 0;
+				send("secret&1.0");
+				return true;
 			}
 			catch (Exception)
 			{

@@ -32,12 +32,16 @@ namespace fenritia.proxy.ZenroRex.Tests
 			Assert.Equal("", service.send("wrong&1.8"));
 			Assert.Equal("ERROR: Unknown Command. Command not found for CMD Id: 99", service.send(service.fields(99, "localhost", service.folder, "")));
 			Assert.StartsWith("ERROR: Unknown Command. Invalid command number x", service.send("secret&x.9&localhost"));
+			using (Service unset = new Service("unset", ""))
+			{
+				Assert.Equal("", unset.send("None&1.12"));
+			}
 		}
 
 		[Fact]
 		public void addressMissingFromAcceptListIsRefused()
 		{
-			using (Service guarded = new Service("guarded", "active_ip_accept_list=true\n"))
+			using (Service guarded = new Service("guarded", "pass=secret\nactive_ip_accept_list=true\n"))
 			{
 				File.WriteAllText(guarded.baseDir + "conf/ip_accept_list.properties", "# only\n127.0.0.2\n");
 				Assert.StartsWith("ERROR: ZenroRex refuses to process Request", guarded.send("secret&1.10"));
@@ -47,7 +51,7 @@ namespace fenritia.proxy.ZenroRex.Tests
 		[Fact]
 		public void stopClosesListenerAndBacksUpConfiguration()
 		{
-			Service stopped = new Service("stopped", "");
+			Service stopped = new Service("stopped", "pass=secret\n");
 			Assert.True(stopped.listening());
 			File.Delete(stopped.baseDir + "conf/zenrorex.properties.backup.zenrorex");
 			stopped.Dispose();
