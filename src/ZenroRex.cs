@@ -641,6 +641,13 @@ namespace fenritia.proxy.ZenroRex
                     log.Error("Client is no longer connected.");
                     return;
                 }
+                while (handler.Poll(200000, SelectMode.SelectRead))
+                {//the rest of a request longer than the buffer or sent in more segments
+                    if (bytesrec == recievebytes.Length) Array.Resize(ref recievebytes, bytesrec + tcpbuffersize);
+                    int morebytes = handler.Receive(recievebytes, bytesrec, recievebytes.Length - bytesrec, SocketFlags.None);
+                    if (morebytes == 0) break;
+                    bytesrec += morebytes;
+                }
 
                 commands = parse_command(Encoding.ASCII.GetString(recievebytes, 0, bytesrec));
                 foreach (string sms in commands)

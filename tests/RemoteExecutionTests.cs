@@ -64,6 +64,8 @@ namespace fenritia.proxy.ZenroRex.Tests
 		{
 			Assert.Equal("from " + service.folder + "script6.sh\n", service.request(6, "script6.sh", "echo from $0", "sh"));
 			Assert.False(File.Exists(service.folder + "script6.sh"));
+			string text = "echo " + new string('x', 5000);
+			Assert.Equal(new string('x', 5000) + "\n", service.send(service.fields(6, "localhost", service.folder, "", "long6.sh", text, "sh"), 100));
 		}
 
 		[Fact]

@@ -91,17 +91,20 @@ namespace fenritia.proxy.ZenroRex.Tests
 			return send(fields(cmd, "localhost", folder, "", args));
 		}
 
-		public string send(string request)
+		public string send(string request, int split = 0)
 		{
-			return Encoding.ASCII.GetString(sendBytes(request));
+			return Encoding.ASCII.GetString(sendBytes(request, split));
 		}
 
-		public byte[] sendBytes(string request)
+		// split: the first bytes are sent alone, the rest a moment later
+		public byte[] sendBytes(string request, int split = 0)
 		{
 			using (TcpClient client = new TcpClient("127.0.0.1", port))
 			{
 				byte[] bytes = Encoding.ASCII.GetBytes(request);
-				client.GetStream().Write(bytes, 0, bytes.Length);
+				client.GetStream().Write(bytes, 0, split);
+				Thread.Sleep(split > 0 ? 50 : 0);
+				client.GetStream().Write(bytes, split, bytes.Length - split);
 				MemoryStream answer = new MemoryStream();
 				client.GetStream().CopyTo(answer);
 				return answer.ToArray();
