@@ -145,7 +145,7 @@ namespace fenritia.proxy.ZenroRex
 			}
 			catch (Exception e)
 			{
-				myLog.WriteEntry("OnStart1(): Problem with finding imagepath form registry: " + e.Message + "\n" + e.StackTrace, EventLogEntryType.Error, 1001);
+				myLog?.WriteEntry("OnStart1(): Problem with finding imagepath form registry: " + e.Message + "\n" + e.StackTrace, EventLogEntryType.Error, 1001);
 				log.Error("OnStart1(): Problem with finding imagepath form registry: " + e.Message, e);
 			}
 
@@ -160,7 +160,7 @@ namespace fenritia.proxy.ZenroRex
 			}
 			catch (Exception d)
 			{
-				myLog.WriteEntry("OnStart1(): Exception - Startup config file failed: " + myversion + " : " + d.Message + "\n" + d.StackTrace, EventLogEntryType.Warning, 1002);
+				myLog?.WriteEntry("OnStart1(): Exception - Startup config file failed: " + myversion + " : " + d.Message + "\n" + d.StackTrace, EventLogEntryType.Warning, 1002);
 				log.Error("OnStart1(): Exception - Startup config file failed :-" + myversion + " : " + d.Message, d);
 			}
 
@@ -170,7 +170,7 @@ namespace fenritia.proxy.ZenroRex
 			}
 			catch (Exception e)
 			{
-				myLog.WriteEntry("OnStart1(): Exception occured During Preformance counter Constructor getprefcounters : " + e.Message + "\n" + e.StackTrace, EventLogEntryType.Error, 1008);
+				myLog?.WriteEntry("OnStart1(): Exception occured During Preformance counter Constructor getprefcounters : " + e.Message + "\n" + e.StackTrace, EventLogEntryType.Error, 1008);
 				log.Error("OnStart1(): Exception occured During Preformance counter Constructor getprefcounters : " + e.Message, e);
 			}
 
@@ -181,7 +181,7 @@ namespace fenritia.proxy.ZenroRex
 			}
 			catch (Exception e)
 			{
-				myLog.WriteEntry("ZenroRex failed to instantiate TCPListener :-" + myversion + " : " + e.Message + "\n" + e.StackTrace, EventLogEntryType.Warning, 1003);
+				myLog?.WriteEntry("ZenroRex failed to instantiate TCPListener :-" + myversion + " : " + e.Message + "\n" + e.StackTrace, EventLogEntryType.Warning, 1003);
                 log.Error("OnStart1(): ZenroRex failed to instantiate TCPListener Active checks are being disabled:-" + myversion + " : " + e.Message, e);
 				active_check = false;
 			}
@@ -193,7 +193,7 @@ namespace fenritia.proxy.ZenroRex
 			}
 			catch (Exception m)
 			{
-				myLog.WriteEntry("OnStart1(): TCP Listener Failed to Start Service will stop. Active checks will be disabled. :" + m.Message + "\n" + m.StackTrace, EventLogEntryType.Warning, 1005);
+				myLog?.WriteEntry("OnStart1(): TCP Listener Failed to Start Service will stop. Active checks will be disabled. :" + m.Message + "\n" + m.StackTrace, EventLogEntryType.Warning, 1005);
 				log.Error("OnStart1(): TCP Listener Failed to Start Service will stop. :" + m.Message, m);
 				myListener.Stop();
 				active_check = false;
@@ -210,13 +210,13 @@ namespace fenritia.proxy.ZenroRex
 			}
 			catch (Exception n)//not sure how this exception can occur. Giving sufficient mem on windows 2k3 should not escape exception
 			{
-				myLog.WriteEntry("Failed to instantiate and Start Thread the - main listener thread : " + n.Message + "\n" + n.StackTrace, EventLogEntryType.Error, 1007);
+				myLog?.WriteEntry("Failed to instantiate and Start Thread the - main listener thread : " + n.Message + "\n" + n.StackTrace, EventLogEntryType.Error, 1007);
 				log.Error("OnStart1(): Failed to instantiate and Start Thread the - main listener thread : " + n.Message, n);
 				active_check = false;
 				myListener.Stop();
 			}
 
-			myLog.WriteEntry("OnStart1(). Current Configuration:\n" + print_config(), EventLogEntryType.Information, 1004);
+			myLog?.WriteEntry("OnStart1(). Current Configuration:\n" + print_config(), EventLogEntryType.Information, 1004);
 			log.Info("OnStart1(). Current Configuration:\n" + print_config());
 
 		}// END OF void OnStart1()
@@ -250,7 +250,7 @@ namespace fenritia.proxy.ZenroRex
 				{
 					if (!System.IO.File.Exists(startupcfg))
 					{
-						myLog.WriteEntry("check_startup_config(): Startup Config File Missing", EventLogEntryType.Warning, 19001);
+						myLog?.WriteEntry("check_startup_config(): Startup Config File Missing", EventLogEntryType.Warning, 19001);
 						log.Info("check_startup_config(): Startup Config File Missing");
 						return;
 					}
@@ -259,7 +259,7 @@ namespace fenritia.proxy.ZenroRex
 				}
 				catch (Exception e)
 				{
-					myLog.WriteEntry("Error while opening file reader for zenrorex.properties. ERROR: " + e.Message + "\n" + e.StackTrace, EventLogEntryType.Warning, 19001);
+					myLog?.WriteEntry("Error while opening file reader for zenrorex.properties. ERROR: " + e.Message + "\n" + e.StackTrace, EventLogEntryType.Warning, 19001);
 					log.Error("check_startup_config(): Error while opening file reader for zenrorex.properties. ERROR: " + e.Message, e);
 					return;
 				}
@@ -278,7 +278,7 @@ namespace fenritia.proxy.ZenroRex
 					if ((paramLine[0] >= '0' && paramLine[0] <= '9'))
 					{
 						log.Info("check_startup_config(): BAD Command for startup config: " + paramLine);
-						myLog.WriteEntry("BAD Command for startup config: " + paramLine, EventLogEntryType.Warning, 19000);
+						myLog?.WriteEntry("BAD Command for startup config: " + paramLine, EventLogEntryType.Warning, 19000);
 						continue;
 					}
 
@@ -320,7 +320,7 @@ namespace fenritia.proxy.ZenroRex
 			}
 			catch (Exception e)
 			{
-				myLog.WriteEntry("check_startup_config(): Exception while processing Startup Config File: " + e.Message + "\n" + e.StackTrace, EventLogEntryType.Warning, 19002);
+				myLog?.WriteEntry("check_startup_config(): Exception while processing Startup Config File: " + e.Message + "\n" + e.StackTrace, EventLogEntryType.Warning, 19002);
 				log.Error("check_startup_config(): Exception while processing Startup Config File: " + e.Message, e);
 			}
 
@@ -432,7 +432,7 @@ namespace fenritia.proxy.ZenroRex
 			}
 			catch (Exception al)
 			{
-				myLog.WriteEntry("Exception aborting thread the - main thread : " + al.Message + "\n" + al.StackTrace, EventLogEntryType.Warning, 3001);
+				myLog?.WriteEntry("Exception aborting thread the - main thread : " + al.Message + "\n" + al.StackTrace, EventLogEntryType.Warning, 3001);
 				log.Error("OnStop(): Exception aborting thread the - main thread : " + al.Message, al);
 			}
 
@@ -444,7 +444,7 @@ namespace fenritia.proxy.ZenroRex
 			}
 			catch (Exception al)
 			{
-				myLog.WriteEntry("Exception Stopping listener : " + al.Message + "\n" + al.StackTrace, EventLogEntryType.Warning, 3002);
+				myLog?.WriteEntry("Exception Stopping listener : " + al.Message + "\n" + al.StackTrace, EventLogEntryType.Warning, 3002);
 				log.Error("OnStop(): Exception Stopping listener : " + al.Message, al);
 			}
 
@@ -455,16 +455,16 @@ namespace fenritia.proxy.ZenroRex
 			}
 			catch (Exception al)
 			{
-				myLog.WriteEntry("Exception disposing of counters : " + al.Message + "\n" + al.StackTrace, EventLogEntryType.Warning, 3004);
+				myLog?.WriteEntry("Exception disposing of counters : " + al.Message + "\n" + al.StackTrace, EventLogEntryType.Warning, 3004);
 				log.Error("OnStop(): Exception disposing of counters : " + al.Message, al);
 			}
 
 			log.Info("OnStop(): ZenroRex Ending. Version: " + myversion);
-			myLog.WriteEntry("ZenroRex Ending. Version: " + myversion, EventLogEntryType.Information, 3005);
+			myLog?.WriteEntry("ZenroRex Ending. Version: " + myversion, EventLogEntryType.Information, 3005);
 
 			if (isInfoEnabled) log.Info("ZenroRex Stopped.");
 
-			myLog.WriteEntry("ZenroRex Ended :-" + myversion, EventLogEntryType.Information, 3005);
+			myLog?.WriteEntry("ZenroRex Ended :-" + myversion, EventLogEntryType.Information, 3005);
 		}//End OnStop()
 
 		/// <summary>
@@ -568,14 +568,14 @@ namespace fenritia.proxy.ZenroRex
 				catch (ThreadAbortException tae)
 				{
 					if (active_check == false) continue;
-					myLog.WriteEntry("StartListen(): The Client processing thread aborted due to an unknown issue: " + tae.Message + "\n" + tae.StackTrace, EventLogEntryType.Information, 4001);
+					myLog?.WriteEntry("StartListen(): The Client processing thread aborted due to an unknown issue: " + tae.Message + "\n" + tae.StackTrace, EventLogEntryType.Information, 4001);
 					log.Error("StartListen(): The Client processing thread aborted due to an unknown issue: " + tae.Message, tae);
 				}
 				catch (Exception e) //when attempt to accept connection times out or socket is shutdown we exit out of this catch block 10 seconds after socket closes due to exit of while loop
 				{
 					if (active_check == true)
 					{
-						myLog.WriteEntry("StartListen(): ZenroRex active check socket failed: " + e.Message + "\n" + e.StackTrace, EventLogEntryType.Warning, 4002);
+						myLog?.WriteEntry("StartListen(): ZenroRex active check socket failed: " + e.Message + "\n" + e.StackTrace, EventLogEntryType.Warning, 4002);
 						log.Error("StartListen(): ZenroRex active check socket failed: " + e.Message, e);
 						try
 						{
@@ -585,7 +585,7 @@ namespace fenritia.proxy.ZenroRex
 						}
 						catch (Exception al)
 						{
-							myLog.WriteEntry("StartListen(): Accept socket failed: " + al.Message + "\n" + al.StackTrace, EventLogEntryType.Warning, 4003);
+							myLog?.WriteEntry("StartListen(): Accept socket failed: " + al.Message + "\n" + al.StackTrace, EventLogEntryType.Warning, 4003);
 							log.Error("StartListen(): Accept socket failed: " + al.Message + "\n", al);
 							break;
 						}

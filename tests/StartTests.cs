@@ -24,6 +24,18 @@ namespace fenritia.proxy.ZenroRex.Tests
 			Assert.Contains("BAD Command for startup config: 9=skipped", log);
 			Assert.Contains("Current Configuration:", log);
 			Assert.Contains("Port: " + service.port + ";", log);
+			Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:/proc/zenrorex-events"); // an event log that can't be written
+			try
+			{
+				using (Service unlogged = new Service("unlogged", "pass=secret\n"))
+				{
+					Assert.Equal("ZenroRex 10.1.00 09142016-121500", unlogged.send("secret&1.11"));
+				}
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", null);
+			}
 		}
 
 		[Fact]
