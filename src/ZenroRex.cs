@@ -698,7 +698,7 @@ namespace fenritia.proxy.ZenroRex
                     }
          
 					if (cmdId > 1) {
-                        using (NDC.Push(commands[4].Substring(0, commands[4].IndexOf(':')))) {
+                        using (NDC.Push(commands.Length > 4 ? commands[4].Split(':')[0] : "")) {
                             if (cmdId == 2) {
                                 try {
                                     printstr = new CommandExecutor(path, log, commands).makeWMICalls();
@@ -884,7 +884,7 @@ namespace fenritia.proxy.ZenroRex
 							}
 						}}
                     
-                    realsend = (Byte[])Encoding.ASCII.GetBytes(printstr);
+                    realsend = (Byte[])Encoding.ASCII.GetBytes(printstr ?? "ERROR: Unknown Command. Command not found for CMD Id: " + cmdId);
                     handler.Send(realsend);
 
                 }//end command type else, all commands run here
