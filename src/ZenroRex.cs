@@ -149,7 +149,7 @@ namespace fenritia.proxy.ZenroRex
 				log.Error("OnStart1(): Problem with finding imagepath form registry: " + e.Message, e);
 			}
 
-			startupcfg = path + "conf\\" + startupcfg.ToString();
+			startupcfg = path + "conf\\" + startupcfg;
 			binDirectory = path + "bin\\";
 
 			//for every config in the config file try and configure it first, program overrides the config
@@ -536,7 +536,7 @@ namespace fenritia.proxy.ZenroRex
 								fileStream.Close();
 
 								string printstr = "ERROR: ZenroRex refuses to process Request. IP not in " + path + "conf\\ip_accept_list.properties";
-								Byte[] bw = (Byte[])Encoding.ASCII.GetBytes(printstr);
+								Byte[] bw = Encoding.ASCII.GetBytes(printstr);
 								socket.Send(bw);
 
 								log.Info("");
@@ -690,7 +690,7 @@ namespace fenritia.proxy.ZenroRex
                     if (cmdId == 1)
                     {
                         try {
-                            printstr = myversion.ToString();
+                            printstr = myversion;
                         } catch (Exception e) {
                         	log.Error("Could not retrieve Version Number: " + myversion + ". Error: " + e.Message, e);
                             printstr = "ERROR: Could not process check version()." + e.Message + "|" + e.StackTrace;
@@ -709,7 +709,7 @@ namespace fenritia.proxy.ZenroRex
                             }
                             else if (cmdId == 3) {
                                 try {
-                                    CommandExecutor ce = (new CommandExecutor(path, log, commands));
+                                    CommandExecutor ce = new CommandExecutor(path, log, commands);
                                     ce.setCommandTimeoutSet(is_command_timeout_set);
                                     ce.setCommandTimeout(command_timeout);
                                     printstr = ce.executeRemoteCommand();
@@ -722,7 +722,7 @@ namespace fenritia.proxy.ZenroRex
 							{
 								try
 								{
-									CommandExecutor ce = (new CommandExecutor(path, log, commands));
+									CommandExecutor ce = new CommandExecutor(path, log, commands);
                                     ce.setCommandTimeoutSet(is_command_timeout_set);
                                     ce.setCommandTimeout(command_timeout);
 									printstr = ce.executeRemoteCommandReturnOutput();
@@ -737,7 +737,7 @@ namespace fenritia.proxy.ZenroRex
 							{
 								try
 								{
-                                    CommandExecutor ce = (new CommandExecutor(path, log, commands));
+                                    CommandExecutor ce = new CommandExecutor(path, log, commands);
                                     ce.setCommandTimeoutSet(is_command_timeout_set);
                                     ce.setCommandTimeout(command_timeout);
 									printstr = ce.executeRemoteScriptReturnOutput();
@@ -752,7 +752,7 @@ namespace fenritia.proxy.ZenroRex
 							{
 								try
 								{
-                                    CommandExecutor ce = (new CommandExecutor(path, log, commands));
+                                    CommandExecutor ce = new CommandExecutor(path, log, commands);
                                     ce.setCommandTimeoutSet(is_command_timeout_set);
                                     ce.setCommandTimeout(command_timeout);
 
@@ -768,7 +768,7 @@ namespace fenritia.proxy.ZenroRex
 							{
 								try
 								{
-									CommandExecutor ce = (new CommandExecutor(path, log, commands));
+									CommandExecutor ce = new CommandExecutor(path, log, commands);
                                     ce.setCommandTimeoutSet(is_command_timeout_set);
                                     ce.setCommandTimeout(command_timeout);
 									printstr = ce.hBAVerifyCopyExecuteReturnOutput(cmdId);
@@ -843,8 +843,7 @@ namespace fenritia.proxy.ZenroRex
 							{
 								try
 								{
-									CommandExecutor ce = new CommandExecutor(path, log, commands);
-									ce.getFile(handler);
+									new CommandExecutor(path, log, commands).getFile(handler);
 								}
 								catch (Exception e)
 								{
@@ -884,7 +883,7 @@ namespace fenritia.proxy.ZenroRex
 							}
 						}}
                     
-                    realsend = (Byte[])Encoding.ASCII.GetBytes(printstr ?? "ERROR: Unknown Command. Command not found for CMD Id: " + cmdId);
+                    realsend = Encoding.ASCII.GetBytes(printstr ?? "ERROR: Unknown Command. Command not found for CMD Id: " + cmdId);
                     handler.Send(realsend);
 
                 }//end command type else, all commands run here
