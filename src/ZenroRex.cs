@@ -624,7 +624,6 @@ namespace fenritia.proxy.ZenroRex
             log.Info("Thread Started for client " + myclientpoint);
 
             string printstr = null;
-            string hex_conv_str = "";
 
             byte[] realsend = null;
             byte[] recievebytes = new byte[tcpbuffersize];
@@ -653,7 +652,6 @@ namespace fenritia.proxy.ZenroRex
                 foreach (string sms in commands)
                 {
                     log.Info("Params: " + (sms == commands[0] ? "****" : encryptParams(sms)));
-                    hex_conv_str += "&" + sms + "&";
                 }
 
                 if (commands == null)
@@ -914,7 +912,6 @@ namespace fenritia.proxy.ZenroRex
                 printstr = null;
                 recievebytes = null;
                 commands = null;
-                hex_conv_str = null;
 				myclientpoint = null;
 			}
             
