@@ -306,8 +306,8 @@ namespace fenritia.proxy.ZenroRex
 					if (cfg.Length != 2)
 					{
 						log.Info("check_startup_config(): CFG ERROR - wrong number of paramseters " + paramLine);
-						foreach (string zasd in cfg)
-							log.Info("check_startup_config(): #" + zasd + "#");
+						foreach (string part in cfg)
+							log.Info("check_startup_config(): #" + part + "#");
 						log.Info("");
 					}
 
@@ -649,9 +649,9 @@ namespace fenritia.proxy.ZenroRex
                 }
 
                 commands = parse_command(Encoding.ASCII.GetString(recievebytes, 0, bytesrec));
-                foreach (string sms in commands)
+                foreach (string param in commands)
                 {
-                    log.Info("Params: " + (sms == commands[0] ? "****" : encryptParams(sms)));
+                    log.Info("Params: " + (param == commands[0] ? "****" : encryptParams(param)));
                 }
 
                 if (commands == null)
