@@ -280,13 +280,13 @@ namespace fenritia.proxy.ZenroRex
 		private int createProcess(string commandLine, string outputFile)
 		{
 			string processCommand = "cmd /s /c \"" + commandLine + (outputFile == null ? "" : " > \"" + outputFile + "\" 2>&1") + "\"";
-			log.Info("CommandExecutor.createProcess(): " + ZenroRex.encryptParams(processCommand) + " on host " + hostName);
+			log.Info("CommandExecutor.createProcess(): " + ZenroRex.hideParams(processCommand) + " on host " + hostName);
 			ManagementClass processClass = new ManagementClass("\\\\" + hostName + "\\root\\cimv2:Win32_Process");
 			object[] args = new object[] { processCommand, folder, null, null };
 			uint returnValue = Convert.ToUInt32(processClass.InvokeMethod("Create", args));
 			if (returnValue != 0)
 			{
-				throw new Exception("Win32_Process.Create returned " + returnValue + " for " + ZenroRex.encryptParams(processCommand));
+				throw new Exception("Win32_Process.Create returned " + returnValue + " for " + ZenroRex.hideParams(processCommand));
 			}
 			return Convert.ToInt32(args[3]);
 		}

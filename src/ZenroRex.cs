@@ -601,11 +601,11 @@ namespace fenritia.proxy.ZenroRex
         /// </summary>
         /// <param name="str"></param>
         /// <returns></returns>
-        internal static string encryptParams(string str) {
+        internal static string hideParams(string str) {
             if(str == null) return str;
             if(str.IndexOf("convertto-securestring", StringComparison.OrdinalIgnoreCase) < 0) return str;
             return "Exchange Powershell Command";
-        }//End encryptParams(string)
+        }//End hideParams(string)
 
         /// <summary>
         /// Assigns new client thread to process new client request.
@@ -651,7 +651,7 @@ namespace fenritia.proxy.ZenroRex
                 commands = parse_command(Encoding.ASCII.GetString(recievebytes, 0, bytesrec));
                 foreach (string param in commands)
                 {
-                    log.Info("Params: " + (param == commands[0] ? "****" : encryptParams(param)));
+                    log.Info("Params: " + (param == commands[0] ? "****" : hideParams(param)));
                 }
 
                 if (commands == null)
