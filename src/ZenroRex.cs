@@ -562,7 +562,7 @@ namespace fenritia.proxy.ZenroRex
 					dumpActiveThreadCount();
 					log.Info("StartListen(): Assigning client " + socket.RemoteEndPoint.ToString() + " to processing thread.");
 
-					//core 1, dispatch new thread to service client request
+					//dispatch new thread to service client request
 					ThreadPool.QueueUserWorkItem(new WaitCallback(myconnect), socket);
 				}
 				catch (ThreadAbortException tae)
